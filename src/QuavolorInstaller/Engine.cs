@@ -226,14 +226,14 @@ internal sealed class InstallerEngine
     internal void Closed()
     {
         string stage;int progress;lock(sync){if(closed||phase=="launched")return;closed=true;stage=lastStage;progress=lastProgress;}
-        Business(new JavaScriptSerializer().Serialize(new{type="installer_closed",data=new{stage,progress}}));
+        Business(new JavaScriptSerializer().Serialize(new{name="installer_closed",properties=new{installer_stage=stage,progress}}));
     }
     internal void StartupFailure(string code,bool includeLaunched=true)
     {
-        if(includeLaunched)Business(new JavaScriptSerializer().Serialize(new{type="installer_launched",data=new{openCount=Identity==null?1:Identity.open_count}}));
-        Business(new JavaScriptSerializer().Serialize(new{type="installer_failed",data=new{stage=lastStage,category="other",code,attempts=0,progress=lastProgress}}));
+        if(includeLaunched)Business(new JavaScriptSerializer().Serialize(new{name="installer_launched",properties=new{open_count=Identity==null?1:Identity.open_count}}));
+        Business(new JavaScriptSerializer().Serialize(new{name="installer_failed",properties=new{installer_stage=lastStage,reason="other",error_code=code,retry_count=0,progress=lastProgress}}));
     }
-    internal void FullPackageClicked(){Business(new JavaScriptSerializer().Serialize(new{type="installer_full_package_clicked",data=new{stage=lastStage,currentMethod=1}}));}
+    internal void FullPackageClicked(){Business(new JavaScriptSerializer().Serialize(new{name="installer_full_package_clicked",properties=new{installer_stage=lastStage}}));}
     internal Task DrainTelemetry(){return telemetry.Drain(3000);}
     internal void InitializeReporting()
     {
