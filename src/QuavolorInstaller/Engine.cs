@@ -221,7 +221,7 @@ internal sealed class InstallerEngine
         callback(data);
     }
     private void RecordTelemetry(string phase,IDictionary<string,object> fields,string action=null){if(telemetryReady)telemetry.Record(phase,fields,action);}
-    internal void Business(string json){if(telemetryReady)telemetry.Business(json,Identity,Payload.installer_version??"0.1.2-installer.4");}
+    internal void Business(string json){if(telemetryReady)telemetry.Business(json,Identity,Payload.installer_version??"0.1.2-installer.6");}
     internal void Action(string action){RecordTelemetry("action",new Dictionary<string,object>(),action);}
     internal void Closed()
     {
@@ -440,7 +440,7 @@ internal sealed class InstallerEngine
                 string previous=Path.Combine(Root,"backup-"+Guid.NewGuid().ToString("N"));bool hadPrevious=Directory.Exists(Target);if(hadPrevious)Directory.Move(Target,previous);
                 try{Directory.Move(stage,Target);}catch{if(hadPrevious) {try{Directory.Move(previous,Target);}catch{throw new Failure("ROLLBACK_FAILED");}}throw;}
                 EnsureDevelopmentShortcuts();
-                ClearSuccessfulDownloads();State("done",new object[]{"version",Payload.version});
+                ClearSuccessfulDownloads();if(hadPrevious)CleanupStage(previous);State("done",new object[]{"version",Payload.version});
             }
             finally{CleanupStage(stage);}
         }

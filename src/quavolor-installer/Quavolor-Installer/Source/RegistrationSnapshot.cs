@@ -13,6 +13,7 @@ internal sealed class RegistrationSnapshot {
     "Publisher", "NoModify", "NoRepair", "EstimatedSize" };
   readonly Dictionary<string, Dictionary<string, Value>> keys = new Dictionary<string, Dictionary<string, Value>>();
   readonly Dictionary<string, byte[]> shortcuts = new Dictionary<string, byte[]>();
+  readonly HashSet<string> absent = new HashSet<string>();
   sealed class Value { internal object Data; internal RegistryValueKind Kind; }
   static string[] Shortcuts() {
     return new[] {
@@ -62,6 +63,10 @@ internal sealed class RegistrationSnapshot {
     Exception failure = null;
     foreach (KeyValuePair<string, Dictionary<string, Value>> item in keys) {
       try {
+        if (absent.Contains(item.Key)) {
+          Registry.CurrentUser.DeleteSubKeyTree(item.Key, false);
+          continue;
+        }
         using (RegistryKey current = Registry.CurrentUser.CreateSubKey(item.Key)) {
           foreach (string field in Fields) {
             Value value;
