@@ -45,6 +45,8 @@ internal sealed class RegistrationSnapshot {
                 Kind = current.GetValueKind(field) };
             }
           }
+        } else {
+          snapshot.absent.Add(key);
         }
       }
       snapshot.keys[key] = values;
