@@ -18,7 +18,7 @@ static class DevelopmentShortcuts {
   static extern void SHChangeNotify(int change, uint flags, string path, IntPtr other);
   static void Notify(string path, int change) {
     try { SHChangeNotify(change, 0x3005, path, IntPtr.Zero); }
-    catch { } // exception: best-effort shortcut notification
+    catch { } // best-effort shortcut notification
   }
   [ComImport]
   [Guid("000214F9-0000-0000-C000-000000000046")]
@@ -156,9 +156,9 @@ static class DevelopmentShortcuts {
   static byte[] Snapshot(string path) { Owned.PathCheck(path); if (Directory.Exists(path)) throw new Failure("SHORTCUT_STATE"); if (!File.Exists(path)) return null; using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) { if (stream.Length > 65536) throw new Failure("SHORTCUT_STATE"); using (MemoryStream memory = new MemoryStream()) { stream.CopyTo(memory); return memory.ToArray(); } } }
   static bool Equal(byte[] first, byte[] second) { if (first == null || second == null) return first == second; if (first.Length != second.Length) return false; for (int i = 0; i < first.Length; ++i) if (first[i] != second[i]) return false; return true; }
   static void Unchanged(Change change) { if (!Equal(change.Original, Snapshot(change.Path))) throw new Failure("SHORTCUT_CHANGED"); }
-  static bool Owns(string path, string executable, byte[] original) { object shell = null; try { using (var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) { using (MemoryStream memory = new MemoryStream()) { input.CopyTo(memory); if (!Equal(original, memory.ToArray())) throw new Failure("SHORTCUT_CHANGED"); } shell = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00021401-0000-0000-C000-000000000046"))); ((System.Runtime.InteropServices.ComTypes.IPersistFile)shell).Load(path, 0); IShellLink link = (IShellLink)shell; StringBuilder destination = new StringBuilder(32768); link.GetPath(destination, destination.Capacity, IntPtr.Zero, 0); return string.Equals(Path.GetFullPath(destination.ToString()), Path.GetFullPath(executable), StringComparison.OrdinalIgnoreCase); } } catch (Failure) { throw; } catch (COMException) { return false; } // exception: not ours, never overwrite
+  static bool Owns(string path, string executable, byte[] original) { object shell = null; try { using (var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) { using (MemoryStream memory = new MemoryStream()) { input.CopyTo(memory); if (!Equal(original, memory.ToArray())) throw new Failure("SHORTCUT_CHANGED"); } shell = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00021401-0000-0000-C000-000000000046"))); ((System.Runtime.InteropServices.ComTypes.IPersistFile)shell).Load(path, 0); IShellLink link = (IShellLink)shell; StringBuilder destination = new StringBuilder(32768); link.GetPath(destination, destination.Capacity, IntPtr.Zero, 0); return string.Equals(Path.GetFullPath(destination.ToString()), Path.GetFullPath(executable), StringComparison.OrdinalIgnoreCase); } } catch (Failure) { throw; } catch (COMException) { return false; } // not ours, never overwrite
     catch (ArgumentException) {
-     // exception: malformed/unknown shortcut, refuse before writing
+     // malformed/unknown shortcut, refuse before writing
      return false; } finally { if (shell != null) Marshal.FinalReleaseComObject(shell); } }
   static void Write(string path, string target, string profile) {
     object shell = null;
