@@ -74,7 +74,7 @@ internal static class Bundle {
                     assemblies.Add(AssemblyName.GetAssemblyName(destination).FullName, destination);
             }
         }
-        AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(ResolveAssembly);
+        AppDomain.CurrentDomain.AssemblyResolve += ResolveAssembly;
         var file = Path.Combine(Support, "payload.json");
         Config = new JavaScriptSerializer().Deserialize<Payload>(File.ReadAllText(file));
     }

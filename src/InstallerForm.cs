@@ -10,7 +10,7 @@ using System.Web.Script.Serialization;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
-/// <summary>Real Installer window with strict WebView origin and action bridge plus a minimal startup diagnostic path.</summary>
+/// <summary>Installer window with strict WebView origin and action bridge plus a minimal startup diagnostic path.</summary>
 internal sealed class InstallerForm : Form {
     private readonly WebView2 web = new WebView2();
     private InstallerEngine engine;
@@ -82,7 +82,7 @@ internal sealed class InstallerForm : Form {
             web.CoreWebView2.Navigate(index);
         } catch (Exception error) {
             if (engine != null) engine.State("error", "code", Entry.Code(error));
-            ShowStartupFallback((error is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException) ? "WEBVIEW_RUNTIME_MISSING" : Entry.Code(error), error is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException);
+            ShowStartupFallback(error is WebView2RuntimeNotFoundException ? "WEBVIEW_RUNTIME_MISSING" : Entry.Code(error), error is WebView2RuntimeNotFoundException);
             Close();
         }
     }

@@ -18,13 +18,12 @@ internal static class Entry {
             AppContext.SetSwitch("Switch.System.IO.BlockLongPaths", false);
             DesktopIntegration = Argument(args, "--test-root") == null;
             var root = Argument(args, "--test-root") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Bundle.EmbeddedConfig().development ? "Quavolor Installer Test" : "Quavolor Installer");
-            var id = root;
             var mutexName = @"Local\QuavolorInstallerTrial-" + WindowsIdentity.GetCurrent().User.Value;
             bool created;
             using (var instance = new Mutex(true, mutexName, out created)) {
                 if (!created) { Native.PostMessage(new IntPtr(0xffff), Native.ActivationMessage, IntPtr.Zero, IntPtr.Zero); return 0; }
                 if (args.Contains("--verify-install") && Argument(args, "--test-root") == null) throw new Failure("TEST_ROOT_REQUIRED");
-                Bundle.Initialize(Path.GetFullPath(id));
+                Bundle.Initialize(Path.GetFullPath(root));
                 if (Argument(args, "--test-root") != null && new[] { "zh", "en" }.Contains(Argument(args, "--language"))) Bundle.Locale = Argument(args, "--language");
                 if (args.Contains("--protocol-test")) { Bundle.VerifyVendorAssemblies(); return ProtocolSelfTest(); }
                 if (args.Contains("--verify-install")) {
